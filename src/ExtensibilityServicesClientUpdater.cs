@@ -7,10 +7,10 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using EnvDTE;
 using Melreza.WebStore.Client;
-using Melreza.WebStore.Framework.Tools;
 using Melreza.WebStore.Services.Contract.Data.Extension;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
+using Process = System.Diagnostics.Process;
 
 namespace Melreza.WebStore.Client.Nuget.Powershell
 {
@@ -236,8 +236,8 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 				if (newEndpoint.Attribute("address").Value != address)
 				{
 					newEndpoint.Attribute("address").Value = address;
-					clientElement.Add(newEndpoint);
 				}
+				clientElement.Add(newEndpoint);
 
 				// A generated endpoint without bindingConfiguration throws here and ends up in the
 				// catch below.
@@ -289,11 +289,11 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 		private void CleanProjectFiles(Project project, string outDirectory, XDocument document, IEnumerable<ExtensibilityServiceMetadata> metadatas, Uri servicesPath)
 		{
 			IEnumerable<XElement> endpoints = GetServiceModelElement(document)
-				.XPathSelectElements("/client/endpoint")
+				.XPathSelectElements("client/endpoint")
 				.Where(x => x.Attribute("address").Value.StartsWith(servicesPath.ToString()));
 
 			IEnumerable<XElement> allBindings = GetServiceModelElement(document)
-                .XPathSelectElements("/bindings/*/binding");
+                .XPathSelectElements("bindings/*/binding");
 
 			// Nothing is removed when the number of matching endpoints equals the number of
 			// services.

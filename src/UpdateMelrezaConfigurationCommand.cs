@@ -277,11 +277,11 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
             ProjectItem item;
             try
             {
-                // A backslash-separated name is walked folder by folder; a missing step stops the
-                // walk and yields null.
-                if (projectItemName.IndexOf('\\') != -1)
+                // A name separated by backslashes or slashes is walked folder by folder; a missing
+                // step stops the walk and yields null.
+                if (projectItemName.IndexOfAny(new[] { '\\', '/' }) != -1)
                 {
-                    var itemNames = projectItemName.Split('\\');
+                    var itemNames = projectItemName.Split('\\', '/');
                     int itemNamesLen = itemNames.Count();
                     item = project.ProjectItems.GetProjectItem(itemNames[0]);
                     for (int i = 1; i < itemNamesLen; i++)

@@ -2,7 +2,6 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 {
     using System;
     using Melreza.WebStore.Services.Contract.Data.Extension;
-    using Melreza.WebStore.Services.Contract.Parameters.Catalog;
     using System.Collections.Generic;
     using System.Linq;
     
