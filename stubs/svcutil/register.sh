@@ -3,7 +3,7 @@
 # registry, where the client updater looks for svcutil.exe.
 #   sh stubs/svcutil/register.sh <folder holding svcutil.exe>
 set -e
-folder=$(cd "$1" && pwd)/
+folder=$(realpath -m "$1")/
 key="${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine/software/microsoft/microsoft sdks/windows/v8.0a/winsdk-netfx40tools"
 mkdir -p "$key"
 cat > "$key/values.xml" <<XML
