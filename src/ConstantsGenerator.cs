@@ -108,7 +108,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
             this.Write("\t\t\t\t\t/// Description :\r\n");
 			
 			#line 68 "ConstantsGenerator.tt"
-								foreach(var line in new System.Text.RegularExpressions.Regex(Environment.NewLine).Split(productAttribute.Description)){ 
+								foreach(var line in new System.Text.RegularExpressions.Regex(@"\r?\n").Split(productAttribute.Description)){ 
 			
 			#line default
 			#line hidden
@@ -258,7 +258,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
             this.Write("\t\t\t\t\t\t/// Description :\r\n");
 			
 			#line 113 "ConstantsGenerator.tt"
-										foreach(var line in new System.Text.RegularExpressions.Regex(Environment.NewLine).Split(productAttribute.Description)){ 
+										foreach(var line in new System.Text.RegularExpressions.Regex(@"\r?\n").Split(productAttribute.Description)){ 
 			
 			#line default
 			#line hidden

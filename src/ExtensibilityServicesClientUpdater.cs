@@ -123,8 +123,13 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 				startInfo.RedirectStandardOutput = true;
 				startInfo.UseShellExecute = false;
 				Trace.Write(string.Format("svcutil : {0} {1}", startInfo.FileName, startInfo.Arguments));
-				// Blocks until svcutil exits so the temp config is complete before it is merged.
-				Process.Start(startInfo).WaitForExit();
+				// Blocks until svcutil exits so the temp config is complete before it is merged. Its
+				// output is read to the end first, so a full pipe cannot keep it from exiting.
+				using (Process svcutil = Process.Start(startInfo))
+				{
+					svcutil.StandardOutput.ReadToEnd();
+					svcutil.WaitForExit();
+				}
 
 				// If svcutil wrote no config, the merge traces a FileNotFoundException and
 				// continues with the next service.
@@ -422,10 +427,11 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 						}
 					}
 
-					// Candidates are ordered by their ProductVersion text, descending, and the
-					// first is used.
+					// Candidates are ordered by their product version, newest first, and the first
+					// is used.
 					var svcUtilInstalledPath = svcUtilCandidates
-                        .Select(p => new { Path = p, Version = FileVersionInfo.GetVersionInfo(p).ProductVersion })
+                        .Select(p => new { Path = p, Info = FileVersionInfo.GetVersionInfo(p) })
+                        .Select(o => new { o.Path, Version = new Version(o.Info.ProductMajorPart, o.Info.ProductMinorPart, o.Info.ProductBuildPart, o.Info.ProductPrivatePart) })
                         .OrderByDescending(o => o.Version)
                         .Select(o => o.Path)
 						.FirstOrDefault();

@@ -587,10 +587,12 @@ foreach (var hubMetadata in hubMetadatas){
             {
                 // Type.GetType resolves only types that are loadable from the generator's own
                 // context, so a type that the generated project knows but this process cannot load
-                // falls back to dynamic.
+                // falls back to dynamic. A generic type's runtime name, such as
+                // System.Nullable`1[[System.Int32, mscorlib]], is written in C# form instead:
+                // System.Nullable<int>.
                 Type type = Type.GetType(fullTypeName);
                 if(type != null)
-                    return fullTypeName;
+                    return fullTypeName.Contains("`") ? new Microsoft.CSharp.CSharpCodeProvider().GetTypeOutput(new System.CodeDom.CodeTypeReference(type)) : fullTypeName;
 
                 return "dynamic";
             }

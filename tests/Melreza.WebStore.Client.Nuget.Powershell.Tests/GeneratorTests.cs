@@ -28,9 +28,10 @@ namespace Melreza.WebStore.Client.Nuget.Powershell.Tests
 											Order = 1,
 											State = ProductAttributeState.Required | ProductAttributeState.Variant,
 											ProductAttributeTypeCode = "List",
+											Description = "Chest width\r\nin inches\nor centimetres",
 											ProductListValues = new[] { new ProductListValue { Code = "S", Name = "Small" }, new ProductListValue { Code = "2XL" } }
 										},
-									new ProductAttribute { Code = "Fabric", Order = 2, State = ProductAttributeState.Required, ProductAttributeTypeCode = "Text", Description = "Cotton" }
+									new ProductAttribute { Code = "Fabric", Order = 2, State = ProductAttributeState.Required, ProductAttributeTypeCode = "Text", Description = "Cotton\r\nMachine washable" }
 								}
 						},
 					new ProductType { Code = "e-book", ProductKind = ProductKind.Simple, Option = ProductTypeOption.Downloadable }
@@ -52,7 +53,9 @@ namespace Melreza.WebStore.Client.Nuget.Powershell.Tests
 			Assert.Contains("/// Product attribute states : Required, Variant\r\n", output);
 			Assert.Contains("/// Small\r\n\t\t\t\t\t\t\t/// </summary>\r\n\t\t\t\t\t\t\tpublic const String S = \"S\";", output);
 			Assert.Contains("/// 2XL\r\n\t\t\t\t\t\t\t/// </summary>\r\n\t\t\t\t\t\t\tpublic const String _2XL = \"2XL\";", output);
-			Assert.Contains("/// Description :\r\n\t\t\t\t\t\t/// Cotton\r\n", output);
+			// Each line of a description, whatever its line breaks, stays in the doc comment.
+			Assert.Contains("/// Description :\r\n\t\t\t\t\t/// Chest width\r\n\t\t\t\t\t/// in inches\r\n\t\t\t\t\t/// or centimetres\r\n\t\t\t\t\t/// </summary>", output);
+			Assert.Contains("/// Description :\r\n\t\t\t\t\t\t/// Cotton\r\n\t\t\t\t\t\t/// Machine washable\r\n\t\t\t\t\t\t/// </summary>", output);
 			// A type without a name is described by its code, and one without attributes has no
 			// Attributes class.
 			Assert.Contains("/// e-book\r\n", output);
@@ -80,7 +83,8 @@ namespace Melreza.WebStore.Client.Nuget.Powershell.Tests
 											Arguments = new[]
 												{
 													new ExtensibilityHubMethodArgumentMetadata { Name = "OrderId", FullTypeName = "System.Guid" },
-													new ExtensibilityHubMethodArgumentMetadata { Name = "customer", FullTypeName = "Acme.Customer, Acme" }
+													new ExtensibilityHubMethodArgumentMetadata { Name = "customer", FullTypeName = "Acme.Customer, Acme" },
+													new ExtensibilityHubMethodArgumentMetadata { Name = "quantity", FullTypeName = "System.Nullable`1[[System.Int32, mscorlib]]" }
 												}
 										}
 								}
@@ -93,10 +97,10 @@ namespace Melreza.WebStore.Client.Nuget.Powershell.Tests
 			Assert.Contains("public Melreza.WebStore.Client.Shop_Tax.Pricing PricingClient\r\n", output);
 			Assert.Contains("return this.GetClient<Melreza.WebStore.Client.Acme_Shipping.Rates>();", output);
 			Assert.Contains("public class OrdersHub : ClientHubBase", output);
-			// A type this process cannot load becomes dynamic.
-			Assert.Contains("public OrderPlacedEventArgs(System.Guid orderId,dynamic customer)", output);
+			// A type this process cannot load becomes dynamic, and a generic one is written as C#.
+			Assert.Contains("public OrderPlacedEventArgs(System.Guid orderId,dynamic customer,System.Nullable<int> quantity)", output);
 			Assert.Contains("this.OrderId = orderId;", output);
-			Assert.Contains("base.Proxy.On(\"OrderPlaced\", (System.Guid orderId,dynamic customer) =>", output);
+			Assert.Contains("base.Proxy.On(\"OrderPlaced\", (System.Guid orderId,dynamic customer,System.Nullable<int> quantity) =>", output);
 			Assert.Contains(": base(connection, \"Orders\")", output);
 			Assert.Contains("this.Orders = new OrdersHub(connection);", output);
 
