@@ -147,8 +147,17 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
         }
         private void window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            // No load starts once the window closes.
+            _timer.Dispose();
+            // A load that the timer has already started may still add its task, so the list is
+            // copied under its lock.
+            Task[] tasks;
+            lock (_tasks)
+            {
+                tasks = _tasks.ToArray();
+            }
             // Only tasks still running put the window into its disabled "Closing" state.
-            if (_tasks.Where(o => !o.IsCompleted && o.Status == TaskStatus.Running).Any())
+            if (tasks.Where(o => !o.IsCompleted && o.Status == TaskStatus.Running).Any())
             {
                 // cancelling network connection may take some time
                 //--> disable the form
@@ -162,11 +171,13 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
             }
             // wait for all tasks to complete
             // use an unpancy loop pushing frames to prevent uncooperative thread blocking
-            foreach (var task in _tasks)
+            // (a task still waiting to run is waited for too; WaitAny, unlike Wait, does not throw
+            // for one canceled before it ran)
+            foreach (var task in tasks)
             {
-                while (!task.IsCompleted && task.Status == TaskStatus.Running)
+                while (!task.IsCompleted)
                 {
-                    task.Wait(50);
+                    Task.WaitAny(new[] { task }, 50);
                     PushFrame();
                 }
                 task.Dispose();
@@ -353,7 +364,10 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                         }
                     }, cancellationToken.Token);
 
-                _tasks.Add(task);
+                lock (_tasks)
+                {
+                    _tasks.Add(task);
+                }
 
                 // The source is stored before Start so a later load or the Closing handler can
                 // cancel this run.
@@ -494,13 +508,15 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
             StatusBarItem.Content = string.Empty;
 
             //--> select the desired store
-            if (sellers.Any() && sellers.First().Stores.Any())
+            if (sellers.Any(o => o.Stores.Any()))
             {
-                //--> search for the right seller, sorted by the presence of the store in the seller
-                var seller = sellers.OrderBy(o => o.Stores.Any(oo => oo.StoreId == this.StoreId) ? 0 : 1).First();
+                //--> search for the right seller among those with stores, sorted by the presence of the store in the seller
+                var seller = sellers.Where(o => o.Stores.Any()).OrderBy(o => o.Stores.Any(oo => oo.StoreId == this.StoreId) ? 0 : 1).First();
 
-                // ContainerFromItem yields null until containers are generated. UpdateLayout on
-                // the seller item generates its store containers before the lookup below.
+                // ContainerFromItem yields null until containers are generated, so the tree is laid
+                // out first. UpdateLayout on the seller item generates its store containers before
+                // the lookup below.
+                tvStores.UpdateLayout();
                 var treeViewItem = tvStores.ItemContainerGenerator.ContainerFromItem(seller) as TreeViewItem;
                 if (seller != null && treeViewItem != null)
                 {
@@ -535,7 +551,14 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                 return;
             }
 
-            this.ServicesPath = new Uri(this.tbxServicesPath.Text);
+            Uri servicesPath;
+            if (!Uri.TryCreate(this.tbxServicesPath.Text, UriKind.Absolute, out servicesPath))
+            {
+                MessageBox.Show("Invalid services Path uri", "Please enter a valid services path", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
+
+            this.ServicesPath = servicesPath;
             // With no SelectedValuePath, SelectedValue is the selected Store itself.
             this.StoreId = ((Store)this.tvStores.SelectedValue).StoreId;
 
