@@ -431,8 +431,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 					// is used.
 					var svcUtilInstalledPath = svcUtilCandidates
                         .Select(p => new { Path = p, Info = FileVersionInfo.GetVersionInfo(p) })
-                        .Select(o => new { o.Path, Version = new Version(o.Info.ProductMajorPart, o.Info.ProductMinorPart, o.Info.ProductBuildPart, o.Info.ProductPrivatePart) })
-                        .OrderByDescending(o => o.Version)
+                        .OrderByDescending(o => new Version(o.Info.ProductMajorPart, o.Info.ProductMinorPart, o.Info.ProductBuildPart, o.Info.ProductPrivatePart))
                         .Select(o => o.Path)
 						.FirstOrDefault();
 
