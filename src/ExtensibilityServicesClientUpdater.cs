@@ -44,24 +44,24 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 			{
 			    // Close can throw on a faulted channel. These three failures fall back to Abort so
 			    // the finally block does not replace an exception from GetServices.
-			    var clientCommnunication = extensibilityClient as ICommunicationObject;
-			    if (clientCommnunication != null)
+			    var clientCommunication = extensibilityClient as ICommunicationObject;
+			    if (clientCommunication != null)
 			    {
                     try
                     {
-                        clientCommnunication.Close();
+                        clientCommunication.Close();
                     }
                     catch (FaultException)
                     {
-                        clientCommnunication.Abort();
+                        clientCommunication.Abort();
                     }
                     catch (CommunicationException)
                     {
-                        clientCommnunication.Abort();
+                        clientCommunication.Abort();
                     }
                     catch (TimeoutException)
                     {
-                        clientCommnunication.Abort();
+                        clientCommunication.Abort();
                     }
                 }
                 var clientDisposable = extensibilityClient as IDisposable;
