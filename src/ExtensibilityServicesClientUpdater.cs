@@ -372,13 +372,13 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 			return FindRegistryValueUnderKey("SOFTWARE\\Microsoft\\Microsoft SDKs\\Windows", "InstallationFolder", Microsoft.Win32.RegistryView.Registry32);
 		}
 
-		private string FindRegistryValueUnderKey(string registryBaseKeyName, string registryKeyName, Microsoft.Win32.RegistryView registryView)
+		private string FindRegistryValueUnderKey(string registryBaseKeyName, string registryValueName, Microsoft.Win32.RegistryView registryView)
 		{
-			const string serviceModelHarvestFolder = "svcutil.exe";
+			const string svcUtilFileName = "svcutil.exe";
 
 			List<string> svcUtilCandidates = new List<string>();
 
-			using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
+			using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, registryView))
 			{
 				using (Microsoft.Win32.RegistryKey parentKey = baseKey.OpenSubKey(registryBaseKeyName))
 				{
@@ -400,23 +400,21 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 
 							foreach (var keyName in childKey.GetSubKeyNames())
 							{
-								using (Microsoft.Win32.RegistryKey valueNamingKey = baseKey.OpenSubKey(Path.Combine(registryBaseKeyName, childSubKeyName, keyName)))
+								using (Microsoft.Win32.RegistryKey componentKey = baseKey.OpenSubKey(Path.Combine(registryBaseKeyName, childSubKeyName, keyName)))
 								{
-									if (valueNamingKey == null)
+									if (componentKey == null)
 									{
 										continue;
 									}
 
-									var folderValue = valueNamingKey.GetValue(registryKeyName);
+									var folderValue = componentKey.GetValue(registryValueName);
 									if (folderValue == null)
 									{
 										continue;
 									}
 
-									var possibleSvcUtilPath = Path.Combine(folderValue.ToString(), serviceModelHarvestFolder);
-									var svcExists = File.Exists(possibleSvcUtilPath);
-
-									if (!svcExists)
+									var possibleSvcUtilPath = Path.Combine(folderValue.ToString(), svcUtilFileName);
+									if (!File.Exists(possibleSvcUtilPath))
 									{
 										continue;
 									}
