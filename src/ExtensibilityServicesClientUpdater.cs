@@ -210,14 +210,14 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 				string extensionCode = match.Groups["extensionCode"].Value;
 				string serviceName = match.Groups["serviceName"].Value;
 
-				Guid tmpStoreId;
+				Guid addressStoreId;
 				// A seller address is rebuilt only when store, extension code (case-insensitive)
 				// and service name (case-sensitive) all match. Otherwise it stays as built in
 				// Update.
 				if (match.Groups["storeId"].Success)
 				{
-					if (Guid.TryParse(match.Groups["storeId"].Value, out tmpStoreId)
-						&& tmpStoreId == storeId
+					if (Guid.TryParse(match.Groups["storeId"].Value, out addressStoreId)
+						&& addressStoreId == storeId
 						&& string.Equals(extensionCode, metadata.ExtensionCode, StringComparison.OrdinalIgnoreCase)
 						&& string.Equals(serviceName, metadata.Name))
 					{
@@ -253,10 +253,10 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                     .Where(o => o.Attribute("name").Value.Equals(bindingConfigurationName, StringComparison.OrdinalIgnoreCase))
                     .FirstOrDefault();
 
-                XElement bindingsElements = GetServiceModelElement(document).Element("bindings");
+                XElement bindingsElement = GetServiceModelElement(document).Element("bindings");
 
 			    XElement existingBindingElement =
-			        bindingsElements.XPathSelectElements("//binding").Where(
+			        bindingsElement.XPathSelectElements("//binding").Where(
 			            o => o.Attribute("name").Value.Equals(bindingConfigurationName, StringComparison.OrdinalIgnoreCase))
 			            .FirstOrDefault();
 
@@ -265,12 +265,12 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 			    // which is created if absent.
 			    if (newBindingElement != null && existingBindingElement == null)
 			    {
-                    XElement existingBindingTargetParentElement = newBindingElement.Parent;
-                    XElement parentToAppendElement = bindingsElements.Element(existingBindingTargetParentElement.Name);
+                    XElement newBindingParentElement = newBindingElement.Parent;
+                    XElement parentToAppendElement = bindingsElement.Element(newBindingParentElement.Name);
                     if (parentToAppendElement == null)
 			        {
-                        parentToAppendElement = new XElement(existingBindingTargetParentElement.Name);
-                        bindingsElements.Add(parentToAppendElement);		            
+                        parentToAppendElement = new XElement(newBindingParentElement.Name);
+                        bindingsElement.Add(parentToAppendElement);		            
 			        }
 
                     parentToAppendElement.Add(newBindingElement);
