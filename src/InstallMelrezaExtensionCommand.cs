@@ -91,7 +91,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 				Logger.Instance.WriteVerbose(string.Format("Seller '{0}' found", seller.Code));
 				Logger.Instance.WriteVerbose(string.Format("Installing {2}'{0}' to '{1}'", ExtensionPackagePath, ServicesPath, Activate ? "(and activating) " : string.Empty));
 
-				var act = new SellerExtensionActivationContext()
+				var activationContext = new SellerExtensionActivationContext()
 							  {
 								  SellerId = seller.SellerId
 							  };
@@ -99,7 +99,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 				// The whole package is read into memory and sent in a single call.
 				byte[] content = File.ReadAllBytes(ExtensionPackagePath);
 
-				context.AdministrationClient.InstallPackage(act, content, Activate);
+				context.AdministrationClient.InstallPackage(activationContext, content, Activate);
 			}
 		}
 	}
