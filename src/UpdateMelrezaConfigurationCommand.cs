@@ -87,7 +87,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                     bool haveCheckout;
                     try
                     {
-                        haveCheckout = (dte.SourceControl.CheckOutItem(configFilePath));
+                        haveCheckout = dte.SourceControl.CheckOutItem(configFilePath);
                     }
                     catch(Exception ex)
                     {
@@ -134,7 +134,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                             var selector = new StoreSelector(servicesPathValue, storeIdValue);
                             // Setting Owner to the host window handle keeps the dialog above that
                             // window and modal to it.
-                            var wih = new System.Windows.Interop.WindowInteropHelper(selector) { Owner = new IntPtr(handle) };
+                            var interopHelper = new System.Windows.Interop.WindowInteropHelper(selector) { Owner = new IntPtr(handle) };
                             selector.ShowDialog();
 
                             // Results are copied out of the lambda through captured locals because
@@ -168,13 +168,13 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
         private ProjectItem FindConfigFile(Project project)
         {
 
-            var configFileName = from pi in project.ProjectItems.OfType<ProjectItem>()
-                                 where
-                                     pi.Name.Equals("web.config", StringComparison.OrdinalIgnoreCase) ||
-                                     pi.Name.Equals("app.config", StringComparison.OrdinalIgnoreCase)
-                                 select pi;
+            var configFiles = from pi in project.ProjectItems.OfType<ProjectItem>()
+                              where
+                                  pi.Name.Equals("web.config", StringComparison.OrdinalIgnoreCase) ||
+                                  pi.Name.Equals("app.config", StringComparison.OrdinalIgnoreCase)
+                              select pi;
 
-            return configFileName.FirstOrDefault();
+            return configFiles.FirstOrDefault();
         }
 
         private XElement FindRoot(XDocument doc)
@@ -282,9 +282,8 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                 if (projectItemName.IndexOfAny(new[] { '\\', '/' }) != -1)
                 {
                     var itemNames = projectItemName.Split('\\', '/');
-                    int itemNamesLen = itemNames.Count();
                     item = project.ProjectItems.GetProjectItem(itemNames[0]);
-                    for (int i = 1; i < itemNamesLen; i++)
+                    for (int i = 1; i < itemNames.Length; i++)
                     {
                         if (item == null)
                         {
@@ -439,21 +438,21 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
         static object GetService(this Microsoft.VisualStudio.OLE.Interop.IServiceProvider serviceProvider, Type serviceType)
         {
             object service = null;
-            IntPtr num = IntPtr.Zero;
+            IntPtr servicePointer = IntPtr.Zero;
             Guid serviceGuid = serviceType.GUID;
             Guid tagType = IID_IUNKNOWN;
-            int hr = serviceProvider.QueryService(ref serviceGuid, ref tagType, out num);
+            int hr = serviceProvider.QueryService(ref serviceGuid, ref tagType, out servicePointer);
             // A negative HRESULT or a null pointer yields null. The pointer is released after
             // wrapping because GetObjectForIUnknown holds its own reference.
-            if (hr >= 0 && num != IntPtr.Zero)
+            if (hr >= 0 && servicePointer != IntPtr.Zero)
             {
                 try
                 {
-                    service = Marshal.GetObjectForIUnknown(num);
+                    service = Marshal.GetObjectForIUnknown(servicePointer);
                 }
                 finally
                 {
-                    Marshal.Release(num);
+                    Marshal.Release(servicePointer);
                 }
             }
             return service;
