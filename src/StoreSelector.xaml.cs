@@ -196,9 +196,9 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                 return null;
             });
             var frame = new DispatcherFrame();
-            var loadingcomplete = this.Dispatcher.BeginInvoke(DispatcherPriority.Background, delayedcallback, frame);
+            var exitFrameOperation = this.Dispatcher.BeginInvoke(DispatcherPriority.Background, delayedcallback, frame);
             System.Windows.Threading.Dispatcher.PushFrame(frame);
-            loadingcomplete.Wait();
+            exitFrameOperation.Wait();
         }
 
         #endregion
@@ -246,7 +246,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                 {
                     _getSellersCancellationTokenSource.Cancel();
                 }
-                var cancellationToken = new CancellationTokenSource();
+                var cancellationTokenSource = new CancellationTokenSource();
 
 
                 var task = new Task(() =>
@@ -308,7 +308,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                                         // Cancellation is checked after every attempt and surfaces
                                         // as OperationCanceledException, which skips all UI
                                         // updates.
-                                        cancellationToken.Token.ThrowIfCancellationRequested();
+                                        cancellationTokenSource.Token.ThrowIfCancellationRequested();
                                     }
 
                                     if (success)
@@ -354,7 +354,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                         {
                             // task has been canceled
                             // do not update the UI
-                            if (!cancellationToken.IsCancellationRequested)
+                            if (!cancellationTokenSource.IsCancellationRequested)
                             {
                                 this.Dispatcher.Invoke(new Action(() =>
                                     {
@@ -362,7 +362,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                                     }));
                             }
                         }
-                    }, cancellationToken.Token);
+                    }, cancellationTokenSource.Token);
 
                 lock (_tasks)
                 {
@@ -371,7 +371,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 
                 // The source is stored before Start so a later load or the Closing handler can
                 // cancel this run.
-                this._getSellersCancellationTokenSource = cancellationToken;
+                this._getSellersCancellationTokenSource = cancellationTokenSource;
                 task.Start();
             }
             catch (Exception ex)
@@ -390,8 +390,8 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
                 // The heartbeat address gets "/Ping" appended, so a resolved ".../HeartBeat" is
                 // requested as ".../HeartBeat/Ping".
                 var heartBeatUri = new Uri(string.Format("{0}/Ping", uri));
-                WebRequest wrGETURL = WebRequest.Create(heartBeatUri);
-                using (wrGETURL.GetResponse())
+                WebRequest heartBeatRequest = WebRequest.Create(heartBeatUri);
+                using (heartBeatRequest.GetResponse())
                 {
                 }
             }
