@@ -12,7 +12,7 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 	/// </summary>
 	public class ConstantsGeneratorBase
 	{
-		private StringBuilder _generationEnvironment = new StringBuilder();
+		private readonly StringBuilder _generationEnvironment = new StringBuilder();
 
 		private readonly CompilerErrorCollection _errors = new CompilerErrorCollection();
 
@@ -21,7 +21,6 @@ namespace Melreza.WebStore.Client.Nuget.Powershell
 		protected StringBuilder GenerationEnvironment
 		{
 			get { return _generationEnvironment; }
-			set { _generationEnvironment = value; }
 		}
 
 		public CompilerErrorCollection Errors
